@@ -1,0 +1,15 @@
+using ReactiveUI.Fody.Helpers;
+using System;
+
+namespace CytaVex.Apps.MVVM.Models;
+
+/// <summary>
+/// A file attached by the user: its id, display name and absolute path.
+/// </summary>
+public class AttachedFileModel
+{
+    public Guid Id { get; set; }
+
+    [Reactive] public string Name { get; set; }
+    public string AbsolutePath { get; set; }
+}
