@@ -12,7 +12,7 @@ using ReactiveUI;
 
 namespace CytaVex.Apps.MVVM.Controls;
 
-public class EditorFooter : UserControl
+public partial class EditorFooter : UserControl
 {
   public static readonly StyledProperty<RecordTrailViewModel?> TrailProperty =
     AvaloniaProperty.Register<EditorFooter, RecordTrailViewModel?>(nameof(Trail));

@@ -8,7 +8,7 @@ namespace CytaVex.Apps.MVVM.Controls;
 /// Layout lives in the paired XAML, where toolbar ComboBox, TextBox, Button.Primary and
 /// ToggleButton heights come from the MetricControl resource.
 /// </summary>
-public class ListPageShell : UserControl
+public partial class ListPageShell : UserControl
 {
     public static readonly StyledProperty<string?> TitleProperty =
         AvaloniaProperty.Register<ListPageShell, string?>(nameof(Title));

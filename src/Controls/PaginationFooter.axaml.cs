@@ -13,19 +13,10 @@ using CytaVex.Apps.MVVM.Extensions;
 
 namespace CytaVex.Apps.MVVM.Controls;
 
-public class PaginationFooter : UserControl
+public partial class PaginationFooter : UserControl
 {
     public PaginationFooter()
     {
         this.InitializeComponent();
-    }
-    [GeneratedCode("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.3.18.0")]
-    [ExcludeFromCodeCoverage]
-    public void InitializeComponent(bool loadXaml = true)
-    {
-        if (loadXaml)
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
     }
 }

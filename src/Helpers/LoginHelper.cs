@@ -11,7 +11,7 @@ public static class LoginHelper
     /// Signs in through <see cref="LoginService.LoginAsync"/>; returns
     /// <see langword="null"/> when the login throws.
     /// </summary>
-    public static async Task<LoginResult> GetLoginResultAsync(LoginService loginService, string usernameOrEmailAddress, string password, string tenancyName)
+    public static async Task<LoginResult> GetLoginResultAsync(LoginService loginService, string usernameOrEmailAddress, string password, string tenancyName = null)
     {
         try
         {

@@ -31,6 +31,13 @@ namespace CytaVex.Apps.MVVM.ViewModels
         protected IMapper ObjectMapper { get; set; }
         protected IClassicDesktopStyleApplicationLifetime Desktop { get; set; }
 
+        public ViewModelBase()
+        {
+            ObjectMapper = CytaVex.Apps.MVVM.Startup.AutoMapperConfiguration.ObjectMapper;
+            Desktop = Avalonia.Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+            BeginWatchingForOtherPeoplesWrites();
+        }
+
         [Reactive]
         public bool IsSuccess { get; set; }
         [Reactive]

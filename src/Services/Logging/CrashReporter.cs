@@ -100,7 +100,7 @@ public static class CrashReporter
                 {
                     // Before the main window exists, or outside a desktop lifetime, no dialog is
                     // shown and the flag is released in finally.
-                    if (Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } mainWindow })
+                    if (Avalonia.Application.Current?.ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime { MainWindow: { } mainWindow })
                         return;
 
                     var message = LanguageLocalizer.Instance["UnexpectedErrorOccured"];

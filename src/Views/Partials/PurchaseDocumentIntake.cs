@@ -22,6 +22,14 @@ namespace CytaVex.Apps.MVVM.Views.Partials;
 /// <see cref="RecordDecision"/> une fois la décision connue.</para></summary>
 public sealed class PurchaseDocumentIntake : ReactiveObject
 {
+    /// <summary>Prend le lecteur de l'appelant ; sans lecteur, l'utilitaire reste replié.</summary>
+    public PurchaseDocumentIntake(IPurchaseDocumentExtractor? extractor)
+    {
+        _extractor = extractor;
+        PickCommand = ReactiveCommand.CreateFromTask(PickAsync);
+        ForgetCommand = ReactiveCommand.Create(Forget);
+    }
+
     /// <summary>Vrai quand un lecteur de documents est disponible.</summary>
     public bool IsAvailable => _extractor is not null;
 

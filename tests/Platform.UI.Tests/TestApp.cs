@@ -1,0 +1,26 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Themes.Fluent;
+using CytaVex.Apps.MVVM.Services.Localization;
+
+[assembly: AvaloniaTestApplication(typeof(Platform.UI.Tests.TestApp))]
+
+namespace Platform.UI.Tests;
+
+/// <summary>The headless host of the tests: the themes a host application loads, and English texts.</summary>
+public class TestApp : Application
+{
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions())
+        .WithInterFont();
+
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        Styles.Add(new StyleInclude(new System.Uri("avares://Platform.UI.Tests/"))
+        {
+            Source = new System.Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml"),
+        });
+    }
+}
