@@ -2,9 +2,13 @@ using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
+using CytaVex.Apps.MVVM.Services.Application;
 using CytaVex.Apps.MVVM.Services.Localization;
+using Microsoft.Extensions.DependencyInjection;
 
 [assembly: AvaloniaTestApplication(typeof(Platform.UI.Tests.TestApp))]
+// The library keeps process-wide state (services, sliding content, settings), so tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Platform.UI.Tests;
 
@@ -22,5 +26,13 @@ public class TestApp : Application
         {
             Source = new System.Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml"),
         });
+    }
+
+    /// <summary>Hands the library a service provider holding the given services, as a host does.</summary>
+    public static void UseServices(System.Action<IServiceCollection> register)
+    {
+        var services = new ServiceCollection();
+        register(services);
+        ApplicationServiceProvider.ServiceProvider = services.BuildServiceProvider();
     }
 }
