@@ -95,3 +95,12 @@ public enum SupplierMatchOn
     TaxId,
     Name,
 }
+
+/// <summary>What the reader suggests about a document file: its type's key, expiry date and owner.</summary>
+public sealed record DocumentSuggestion(string TypeKey, DateTime? ExpiryDate, string Owner);
+
+/// <summary>The host's reader of documents (the language model behind it is the host's).</summary>
+public interface IDocumentClassifier
+{
+    Task<DocumentSuggestion> SuggestAsync(string filePath);
+}
