@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Headless;
 using Avalonia.Markup.Xaml.Styling;
+using Avalonia.ReactiveUI;
 using Avalonia.Themes.Fluent;
 using CytaVex.Apps.MVVM.Services.Localization;
 
@@ -13,7 +14,8 @@ public class TestApp : Application
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<TestApp>()
         .UseHeadless(new AvaloniaHeadlessPlatformOptions())
-        .WithInterFont();
+        .WithInterFont()
+        .UseReactiveUI();
 
     public override void Initialize()
     {
@@ -22,5 +24,10 @@ public class TestApp : Application
         {
             Source = new System.Uri("avares://Avalonia.Controls.DataGrid/Themes/Fluent.xaml"),
         });
+        Styles.Add(new StyleInclude(new System.Uri("avares://Platform.UI.Tests/"))
+        {
+            Source = new System.Uri("avares://Platform.UI/Themes/Theme.axaml"),
+        });
+        LanguageLocalizer.Instance.LoadLanguage("en");
     }
 }

@@ -1,0 +1,155 @@
+using System.Collections.ObjectModel;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Media.Imaging;
+using Avalonia.Platform;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using CytaVex.Apps.MVVM.Controls;
+using CytaVex.Apps.MVVM.Controls.Ai;
+using CytaVex.Apps.MVVM.Controls.ViewModels;
+using CytaVex.Apps.MVVM.Controls.Views;
+using CytaVex.Apps.MVVM.Services.Localization;
+using ReactiveUI;
+using Xunit;
+
+namespace Platform.UI.Tests;
+
+/// <summary>The library's theme, texts and templated controls, in a headless window.</summary>
+public class ThemeAndTextsTests
+{
+    private static Window Show(Control content)
+    {
+        var window = new Window { Width = 800, Height = 600, Content = content };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return window;
+    }
+
+    private static T Part<T>(Control control, string name) where T : Control
+        => control.GetVisualDescendants().OfType<T>().Single(c => c.Name == name);
+
+    private static void Click(Window window, Control control)
+    {
+        var center = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(center, MouseButton.Left);
+        window.MouseUp(center, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    private static IEnumerable<string?> Texts(Control control)
+        => control.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
+
+    [AvaloniaFact]
+    public void Every_control_and_view_opens_with_the_theme()
+    {
+        var controls = new Control[]
+        {
+            new DetailPageShell(), new EditorFooter(), new EmptyState(), new EntityPicker(), new ListPageShell(),
+            new ListViewToggle(), new PaginationFooter(), new RecordTrail(), new SaveErrorBanner(), new TabHeader(),
+            new ToolbarAction(), new ToolbarOverflow(), new YearStepper(), new AiFieldNote(), new MinimalDatePicker(),
+            new PicturesGallery(), new ScrollableTabControl(), new LazyLoadingPanel(), new AddEditDocumentView(),
+            new CompanyDocumentPickerView(), new ConfirmSliderView(), new AiActionPanelView(),
+        };
+        var window = Show(new StackPanel());
+        foreach (var control in controls)
+            ((StackPanel)window.Content!).Children.Add(control);
+        Dispatcher.UIThread.RunJobs();
+        Assert.All(controls, c => Assert.True(c.IsArrangeValid));
+
+        new AlertWindow().Show();
+        new ConfirmationWindow().Show();
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void Texts_are_english_then_french()
+    {
+        var view = new ConfirmSliderView { DataContext = new ConfirmSliderViewModel(() => Task.CompletedTask, () => Task.CompletedTask, "Delete") };
+        Show(view);
+        Assert.Contains("Confirm", Texts(view));
+        Assert.Contains("Delete", Texts(view));
+        try
+        {
+            LanguageLocalizer.Instance.LoadLanguage("fr");
+            Dispatcher.UIThread.RunJobs();
+            Assert.Contains("Confirmer", Texts(view));
+            Assert.Contains("Supprimer", Texts(view));
+        }
+        finally
+        {
+            LanguageLocalizer.Instance.LoadLanguage("en");
+        }
+    }
+
+    [AvaloniaFact]
+    public void Date_picker_reads_typed_digits_and_calendar_picks()
+    {
+        var picker = new MinimalDatePicker();
+        var window = Show(picker);
+        var box = Part<MaskedTextBox>(picker, "PART_MaskedTextBox");
+        box.Focus();
+        foreach (var digit in "05032024")
+        {
+            var key = PhysicalKey.Digit0 + (digit - '0');
+            window.KeyPressQwerty(key, RawInputModifiers.None);
+            window.KeyTextInput(digit.ToString());
+            window.KeyReleaseQwerty(key, RawInputModifiers.None);
+        }
+        Assert.Equal(new DateTime(2024, 5, 3), picker.SelectedDate);
+
+        Click(window, Part<ToggleButton>(picker, "PART_Button"));
+        var popup = Part<Popup>(picker, "PART_Popup");
+        Assert.True(popup.IsOpen);
+        var calendar = (Calendar)popup.Child!;
+        calendar.SelectedDate = new DateTime(2024, 5, 20);
+        calendar.RaiseEvent(new TappedEventArgs(Gestures.TappedEvent, null!));
+        Dispatcher.UIThread.RunJobs();
+        Assert.Equal("05/20/2024", box.Text);
+        Assert.False(popup.IsOpen);
+    }
+
+    [AvaloniaFact]
+    public void Gallery_pages_through_pictures_and_runs_the_click_command()
+    {
+        var pictures = new ObservableCollection<Bitmap>(Enumerable.Range(0, 5).Select(_ =>
+            (Bitmap)new WriteableBitmap(new PixelSize(2, 2), new Vector(96, 96), PixelFormat.Bgra8888, AlphaFormat.Premul)));
+        object? clicked = null;
+        var gallery = new PicturesGallery
+        {
+            Width = 500,
+            Pictures = pictures,
+            PictureClickCommand = ReactiveCommand.Create<object>(picture => clicked = picture),
+        };
+        var window = Show(gallery);
+        Assert.Equal(pictures.Take(3), gallery.VisiblePictures!);
+
+        Click(window, Part<Button>(gallery, "PART_NextButton"));
+        Assert.Equal(new[] { pictures[3], pictures[4], pictures[0] }, gallery.VisiblePictures!);
+
+        Click(window, gallery.GetVisualDescendants().OfType<Image>().First());
+        Assert.Same(pictures[3], clicked);
+    }
+
+    [AvaloniaFact]
+    public void Tab_strip_scrolls_when_it_overflows()
+    {
+        var tabs = new ScrollableTabControl
+        {
+            Width = 300,
+            ItemsSource = Enumerable.Range(1, 12)
+                .Select(i => new TabItem { Header = $"Tab {i}", Content = new TextBlock { Text = $"Content {i}" } })
+                .ToList(),
+        };
+        var window = Show(tabs);
+        Assert.Contains(":scrollable", tabs.Classes);
+        Assert.Contains("Content 1", Texts(tabs));
+
+        Click(window, Part<Button>(tabs, "PART_ScrollRightButton"));
+        Assert.True(Part<ScrollViewer>(tabs, "PART_TabsScroller").Offset.X > 0);
+    }
+}
