@@ -1,9 +1,12 @@
 using System;
 using System.Linq;
+using System.Reactive.Linq;
+using Avalonia;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 using CytaVex.Apps.MVVM.Services.Localization;
+using ReactiveUI;
 
 namespace CytaVex.Apps.MVVM.Extensions;
 
@@ -22,10 +25,14 @@ public class LanguageLocalizeExtension(object key) : MarkupExtension
     {
         if (Key is IBinding keyBinding)
         {
-            // The language is the second source, so the text follows both the key and LoadLanguage.
+            // The localizer's changes are the second source, so the text follows both the key and
+            // LoadLanguage. Language alone would miss the first LoadLanguage("en"), which leaves it
+            // unchanged; each change notification is a new object, so every one reads the text again.
+            var localizerChanges = LanguageLocalizer.Instance.Changed
+                .StartWith(default(IReactivePropertyChangedEventArgs<IReactiveObject>));
             return new MultiBinding
             {
-                Bindings = { keyBinding, new Binding(nameof(LanguageLocalizer.Language)) { Source = LanguageLocalizer.Instance } },
+                Bindings = { keyBinding, localizerChanges.ToBinding() },
                 Converter = KeyToText,
             };
         }
