@@ -1,0 +1,1 @@
+await Realtime.Hub.RealtimeHubHost.Build(args).RunAsync();
