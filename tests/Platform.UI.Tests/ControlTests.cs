@@ -1,0 +1,189 @@
+using System;
+using System.Linq;
+using System.Windows.Input;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using CytaVex.Apps.MVVM.Controls;
+using Xunit;
+
+namespace Platform.UI.Tests;
+
+public class ControlTests
+{
+    private sealed class Command : ICommand
+    {
+        public bool CanRun { get; set; } = true;
+        public int Runs { get; private set; }
+        public event EventHandler? CanExecuteChanged { add { } remove { } }
+        public bool CanExecute(object? parameter) => CanRun;
+        public void Execute(object? parameter) => Runs++;
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public void ListViewToggle_keeps_Mode_and_IsCardView_in_step_and_falls_back_from_hidden_segments()
+    {
+        var toggle = new ListViewToggle();
+        Button Segment(string name) => toggle.FindControl<Button>(name)!;
+        Assert.True(Segment("ListModeButton").Classes.Contains("Active"));
+
+        toggle.Mode = ListViewMode.Cards;
+        Assert.True(toggle.IsCardView);
+        Assert.True(Segment("CardModeButton").Classes.Contains("Active"));
+        Assert.False(Segment("ListModeButton").Classes.Contains("Active"));
+
+        toggle.IsCardView = false;
+        Assert.Equal(ListViewMode.List, toggle.Mode);
+        toggle.IsCardView = true;
+        Assert.Equal(ListViewMode.Cards, toggle.Mode);
+
+        toggle.ShowPlan = true;
+        Click(Segment("PlanModeButton"));
+        Assert.Equal(ListViewMode.Plan, toggle.Mode);
+        Assert.False(toggle.IsCardView);
+        Assert.True(Segment("PlanModeButton").Classes.Contains("Active"));
+
+        toggle.ShowTimeline = true;
+        toggle.ShowTimeline = false;               // not the selected segment: no change
+        Assert.Equal(ListViewMode.Plan, toggle.Mode);
+        toggle.ShowPlan = false;
+        Assert.Equal(ListViewMode.List, toggle.Mode);
+
+        toggle.ShowTimeline = true;
+        toggle.Mode = ListViewMode.Timeline;
+        toggle.ShowTimeline = false;
+        Assert.Equal(ListViewMode.List, toggle.Mode);
+    }
+
+    public record Person(string Name);
+
+    public record Tag(string Name, string Label);
+
+    [AvaloniaFact]
+    public void EntityPicker_filters_selects_clears_and_drops_free_text()
+    {
+        var people = new[] { "Dupont", "Martin", "Durand", "Dumas", "Dubois", "Duval", "Dufour" }
+            .Select(n => new Person(n)).ToArray();
+        var picker = new EntityPicker { ItemsSource = people };
+        var box = picker.FindControl<AutoCompleteBox>("Box")!;
+        var clear = picker.FindControl<Button>("ClearButton")!;
+        string[] Suggestions() => box.ItemsSource!.Cast<Person>().Select(p => p.Name).ToArray();
+
+        box.Text = "  dU ";
+        Assert.Equal("  dU ", picker.Text);
+        Assert.Equal(new[] { "Dupont", "Durand", "Dumas", "Dubois", "Duval" }, Suggestions());
+        Assert.True(clear.IsVisible);
+
+        // Choosing shows the name, and the choice stays at the head of a list filtered without it.
+        picker.SelectedItem = people[1];
+        Assert.Equal("Martin", box.Text);
+        Assert.Equal("Martin", picker.Text);
+        box.Text = "du";
+        Assert.Same(people[1], picker.SelectedItem);
+        Assert.Equal(new[] { "Martin", "Dupont", "Durand", "Dumas", "Dubois", "Duval" }, Suggestions());
+
+        // Emptying the text drops the choice; the clear button empties everything.
+        box.Text = "";
+        Assert.Null(picker.SelectedItem);
+        picker.SelectedItem = people[0];
+        Click(clear);
+        Assert.Null(picker.SelectedItem);
+        Assert.Equal("", picker.Text);
+        Assert.False(clear.IsVisible);
+
+        // Typed text that matched nothing is dropped on leaving, unless free text is allowed.
+        box.Text = "Zed";
+        box.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        Assert.Equal("", box.Text);
+        Assert.Equal("", picker.Text);
+        picker.AllowsFreeText = true;
+        box.Text = "Zed";
+        box.RaiseEvent(new RoutedEventArgs(InputElement.LostFocusEvent));
+        Assert.Equal("Zed", picker.Text);
+
+        // A missing or blank display member falls back to a readable property.
+        picker.DisplayMemberPath = "Caption";
+        picker.SelectedItem = new Tag("", "Urgent");
+        Assert.Equal("Urgent", box.Text);
+        picker.DisplayMemberPath = "Name";
+        picker.SelectedItem = new Tag(" ", "Late");
+        Assert.Equal("Late", box.Text);
+    }
+
+    [AvaloniaFact]
+    public void EditorFooter_Enter_on_the_last_field_runs_the_primary_command()
+    {
+        var command = new Command();
+        var first = new TextBox();
+        var last = new TextBox();
+        var notes = new TextBox { AcceptsReturn = true };
+        var footer = new EditorFooter { PrimaryCommand = command };
+        var form = new UserControl
+        {
+            Content = new StackPanel
+            {
+                Children =
+                {
+                    first, last, notes,
+                    new TextBox { IsVisible = false }, new TextBox { IsEnabled = false }, new TextBox { IsReadOnly = true },
+                    footer,
+                },
+            },
+        };
+        var window = new Window { Content = form };
+        window.Show();
+
+        void Enter(Control focus, RawInputModifiers modifiers = RawInputModifiers.None)
+        {
+            focus.Focus();
+            window.KeyPress(Key.Enter, modifiers);
+            window.KeyRelease(Key.Enter, modifiers);
+        }
+
+        Enter(first);
+        Enter(notes);
+        Enter(last, RawInputModifiers.Shift);
+        Assert.Equal(0, command.Runs);
+
+        Enter(last);
+        Assert.Equal(1, command.Runs);
+
+        command.CanRun = false;
+        Enter(last);
+        Assert.Equal(1, command.Runs);
+
+        // Once the footer leaves the form, Enter no longer reaches it.
+        command.CanRun = true;
+        ((StackPanel)form.Content).Children.Remove(footer);
+        Enter(last);
+        Assert.Equal(1, command.Runs);
+    }
+
+    [AvaloniaFact]
+    public void ToolbarOverflow_closes_when_an_action_is_clicked_but_not_on_its_own_toggle()
+    {
+        var action = new ToolbarAction { Text = "Archive" };
+        var overflow = new ToolbarOverflow { Actions = action };
+        var window = new Window { Content = overflow };
+        window.Show();
+        var toggle = overflow.FindControl<ToggleButton>("Toggle")!;
+        var popup = overflow.FindControl<Popup>("Flyout")!;
+
+        toggle.IsChecked = true;
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(popup.IsOpen);
+
+        Click(toggle);
+        Assert.True(toggle.IsChecked);
+
+        Click(action.FindControl<Button>("Action")!);
+        Assert.False(toggle.IsChecked);
+        Assert.False(popup.IsOpen);
+    }
+}
