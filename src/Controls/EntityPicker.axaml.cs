@@ -293,6 +293,7 @@ public partial class EntityPicker : UserControl
             SetCurrentValue(SelectedItemProperty, null);
             Box.SelectedItem = null;
             _syncing = false;
+            UpdateClearButton();
         }
     }
 

@@ -88,9 +88,10 @@ public class ControlTests
         Assert.Same(people[1], picker.SelectedItem);
         Assert.Equal(new[] { "Martin", "Dupont", "Durand", "Dumas", "Dubois", "Duval" }, Suggestions());
 
-        // Emptying the text drops the choice; the clear button empties everything.
+        // Emptying the text drops the choice and hides the clear button, which empties everything.
         box.Text = "";
         Assert.Null(picker.SelectedItem);
+        Assert.False(clear.IsVisible);
         picker.SelectedItem = people[0];
         Click(clear);
         Assert.Null(picker.SelectedItem);
