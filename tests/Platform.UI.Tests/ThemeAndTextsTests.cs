@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Text.RegularExpressions;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -14,6 +15,7 @@ using CytaVex.Apps.MVVM.Controls.Ai;
 using CytaVex.Apps.MVVM.Controls.ViewModels;
 using CytaVex.Apps.MVVM.Controls.Views;
 using CytaVex.Apps.MVVM.Services.Localization;
+using Newtonsoft.Json;
 using ReactiveUI;
 using Xunit;
 
@@ -64,6 +66,31 @@ public class ThemeAndTextsTests
         new AlertWindow().Show();
         new ConfirmationWindow().Show();
         Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>A missing resource leaves its property unset without a word, so the keys are checked one by one.</summary>
+    [AvaloniaFact]
+    public void Every_resource_and_text_key_the_library_uses_is_defined()
+    {
+        var src = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(src.FullName, "src", "Platform.UI.csproj"))) src = src.Parent!;
+        string Read(string pattern) => string.Join("\n", Directory.GetFiles(Path.Combine(src.FullName, "src"), pattern,
+            SearchOption.AllDirectories).Where(f => !f.Contains("Themes") && !f.Contains("obj")).Select(File.ReadAllText));
+        IEnumerable<string> Keys(string text, string pattern)
+            => Regex.Matches(text, pattern).Select(match => match.Groups[1].Value).Distinct();
+        string axaml = Read("*.axaml"), code = Read("*.cs");
+
+        Assert.All(Keys(axaml, @"(?:Static|Dynamic)Resource (\w+)"),
+            key => Assert.True(Application.Current!.TryFindResource(key, out _), key));
+        var textKeys = Keys(axaml, @"LanguageLocalize (\w+)")
+            .Concat(Keys(code, @"(?:Instance|loc|localized)\[""(\w+)""\]"))
+            .Concat(Keys(code, @"""(AiDoc\w+)"""));
+        foreach (var language in new[] { "en", "fr" })
+        {
+            var texts = JsonConvert.DeserializeObject<Dictionary<string, string>>(
+                new StreamReader(AssetLoader.Open(new Uri($"avares://Platform.UI/Assets/Languages/{language}.json"))).ReadToEnd())!;
+            Assert.All(textKeys, key => Assert.True(texts.ContainsKey(key), $"{language}: {key}"));
+        }
     }
 
     [AvaloniaFact]
