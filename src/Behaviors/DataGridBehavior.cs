@@ -178,7 +178,7 @@ namespace CytaVex.Apps.MVVM.Behaviors
             {
                 // The flag is raised only while the grid's selection is being set.
                 behavior._justSetSelectedItem = true;
-                grid.SelectedItem = e.NewValue;
+                grid.SelectedItem = e.NewValue.GetValueOrDefault();
                 behavior._justSetSelectedItem = false;
             }
         }
