@@ -42,10 +42,10 @@ namespace CytaVex.Apps.MVVM.Behaviors
             base.OnAttached();
             if (AssociatedObject is not null)
             {
-                // These handlers are added without handledEventsToo, so presses or releases a
-                // child marked handled never reach them.
-                AssociatedObject.AddHandler(InputElement.PointerPressedEvent, OnPointerPressed, RoutingStrategies.Bubble);
-                AssociatedObject.AddHandler(InputElement.PointerReleasedEvent, OnPointerReleased, RoutingStrategies.Bubble);
+                // handledEventsToo: cells and buttons mark presses and releases handled, and these
+                // handlers must see them all the same.
+                AssociatedObject.AddHandler(InputElement.PointerPressedEvent, OnPointerPressed, RoutingStrategies.Bubble, handledEventsToo: true);
+                AssociatedObject.AddHandler(InputElement.PointerReleasedEvent, OnPointerReleased, RoutingStrategies.Bubble, handledEventsToo: true);
             }
         }
 

@@ -51,6 +51,6 @@ public class FocusOnConditionBehavior : Behavior<Control>
             popup.IsOpen = false;
         AssociatedObject.Focus(NavigationMethod.Unspecified);
         // Raises GotFocus directly as well, so GotFocus handlers run on every true value.
-        AssociatedObject.RaiseEvent(new RoutedEventArgs(InputElement.GotFocusEvent));
+        AssociatedObject.RaiseEvent(new GotFocusEventArgs { RoutedEvent = InputElement.GotFocusEvent });
     }
 }

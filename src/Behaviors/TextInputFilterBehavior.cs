@@ -182,9 +182,9 @@ namespace CytaVex.Apps.MVVM.Behaviors
 
         private static void NumericInputHandler(object sender, TextInputEventArgs e)
         {
-            // Only a TextBox is acted on; a NumericUpDown gets this event through its inner
-            // TextBox, which is the sender as the event tunnels.
-            if (sender is not TextBox tb) return;
+            // Only a TextBox is acted on; for a NumericUpDown the sender is the NumericUpDown and
+            // the TextBox is its inner box, the event's source.
+            if (e.Source is not TextBox tb) return;
 
             var oldText = GetTextValue(sender);
             var inputChar = e.Text ?? "";
@@ -240,7 +240,7 @@ namespace CytaVex.Apps.MVVM.Behaviors
         /// </summary>
         private static void OnPreviewKeyDownSetZeroIfEmpty(object sender, KeyEventArgs e)
         {
-            if (sender is not TextBox tb) return;
+            if (e.Source is not TextBox tb) return;
 
             var text = tb.Text ?? "";
             var start = tb.SelectionStart;

@@ -291,7 +291,6 @@ public partial class EntityPicker : UserControl
         {
             _syncing = true;
             SetCurrentValue(SelectedItemProperty, null);
-            Box.SelectedItem = null;
             _syncing = false;
             UpdateClearButton();
         }
@@ -351,8 +350,8 @@ public partial class EntityPicker : UserControl
     {
         _syncing = true;
         SetCurrentValue(SelectedItemProperty, null);
-        Box.SelectedItem = null;
         Box.Text = string.Empty;
+        Box.SelectedItem = null;
         _syncing = false;
         SetCurrentValue(TextProperty, string.Empty);
         RefreshSuggestions(null);

@@ -34,7 +34,7 @@ public static class DocumentInlineMarkup
             if (ch == '{' && i + 1 < text.Length && text[i + 1] == '{')
             {
                 var end = text.IndexOf("}}", i + 2, System.StringComparison.Ordinal);
-                if (end > i + 2)
+                if (end > i + 2 && !string.IsNullOrWhiteSpace(text[(i + 2)..end]))
                 {
                     Flush(spans, plain);
                     spans.Add(new InlineSpan(InlineKind.Field, text[(i + 2)..end].Trim(), null));

@@ -1,14 +1,18 @@
 using System;
 using System.Diagnostics;
 using System.Globalization;
+using System.Linq;
 using System.Threading;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Avalonia.Xaml.Interactivity;
 using CytaVex.Apps.MVVM.Behaviors;
 using CytaVex.Apps.MVVM.Models;
@@ -91,6 +95,25 @@ public class BehaviorTests
 
         Assert.Equal(after.Replace(",", Sep), box.Text);
         Assert.Equal(box.Text!.Length, box.CaretIndex);
+    }
+
+    [AvaloniaFact]
+    public void Numeric_filter_on_a_NumericUpDown_filters_what_is_typed_into_its_box()
+    {
+        var numeric = new NumericUpDown { Value = 5 };
+        TextInputFilterBehavior.SetNumericType(numeric, NumericType.Integer);
+        TextInputFilterBehavior.SetEnableNumericInputFilter(numeric, true);
+        var window = new Window { Content = numeric };
+        window.Show();
+        var box = numeric.GetVisualDescendants().OfType<TextBox>().Single();
+        box.Focus();
+        box.CaretIndex = box.Text!.Length;
+
+        window.KeyTextInput("2");
+        window.KeyTextInput(Sep);
+        window.KeyTextInput("x");
+
+        Assert.Equal("52", numeric.Text);
     }
 
     [AvaloniaFact]
@@ -193,6 +216,62 @@ public class BehaviorTests
         window.MouseDown(point, MouseButton.Left, RawInputModifiers.None);
         window.MouseUp(point, MouseButton.Left, RawInputModifiers.None);
         Assert.Equal(box.SelectionStart, box.SelectionEnd);
+    }
+
+    public record Row(string Name);
+
+    [AvaloniaFact]
+    public void DataGridBehavior_runs_the_row_command_and_a_marked_element_clears_the_selection()
+    {
+        var rows = new[] { new Row("a"), new Row("b") };
+        var grid = new DataGrid { ItemsSource = rows, Height = 200 };
+        grid.Columns.Add(new DataGridTextColumn { Binding = new Binding(nameof(Row.Name)) });
+        grid.Columns.Add(new DataGridTemplateColumn
+        {
+            CellTemplate = new FuncDataTemplate<Row>((_, _) => new Button { Content = "x", Classes = { "IsClickAbleElement" } }),
+        });
+        var command = new ControlTests.Command();
+        var behavior = new DataGridBehavior { RowCommand = command };
+        Interaction.GetBehaviors(grid).Add(behavior);
+        var window = new Window { Content = grid };
+        window.Show();
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+
+        void ClickOn(Visual target)
+        {
+            var point = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
+            window.MouseDown(point, MouseButton.Left, RawInputModifiers.None);
+            window.MouseUp(point, MouseButton.Left, RawInputModifiers.None);
+        }
+
+        var second = grid.GetVisualDescendants().OfType<DataGridCell>().First(c => c.DataContext == rows[1]);
+        ClickOn(second);
+        Assert.Same(rows[1], command.Parameter);
+        Assert.Same(rows[1], behavior.SelectedItem);
+
+        ClickOn(grid.GetVisualDescendants().OfType<Button>().First(b => b.DataContext == rows[0]));
+        Assert.Null(behavior.SelectedItem);
+        Assert.Equal(1, command.Runs);
+    }
+
+    [AvaloniaFact]
+    public void FocusOnCondition_focuses_and_raises_GotFocus_on_every_true_value()
+    {
+        var (_, other) = Shown(_ => { });
+        var box = new TextBox();
+        ((StackPanel)other.Parent!).Children.Add(box);
+        var behavior = new FocusOnConditionBehavior();
+        Interaction.GetBehaviors(box).Add(behavior);
+        var gotFocus = 0;
+        box.GotFocus += (_, _) => gotFocus++;
+
+        behavior.IsFocused = true;
+        Assert.True(box.IsFocused);
+        Assert.Equal(2, gotFocus);      // the focus move, then the raised event
+
+        behavior.IsFocused = false;
+        behavior.IsFocused = true;
+        Assert.Equal(3, gotFocus);
     }
 
     [AvaloniaFact]

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows.Input;
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
@@ -8,6 +9,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using CytaVex.Apps.MVVM.Controls;
 using Xunit;
 
@@ -15,13 +17,14 @@ namespace Platform.UI.Tests;
 
 public class ControlTests
 {
-    private sealed class Command : ICommand
+    internal sealed class Command : ICommand
     {
         public bool CanRun { get; set; } = true;
         public int Runs { get; private set; }
+        public object? Parameter { get; private set; }
         public event EventHandler? CanExecuteChanged { add { } remove { } }
         public bool CanExecute(object? parameter) => CanRun;
-        public void Execute(object? parameter) => Runs++;
+        public void Execute(object? parameter) { Runs++; Parameter = parameter; }
     }
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -115,6 +118,46 @@ public class ControlTests
         picker.DisplayMemberPath = "Name";
         picker.SelectedItem = new Tag(" ", "Late");
         Assert.Equal("Late", box.Text);
+    }
+
+    [AvaloniaFact]
+    public void EntityPicker_cleared_or_erased_after_a_typed_choice_ends_empty()
+    {
+        var cities = new[] { "Lyon", "Paris", "Parma", "Nice" }.Select(n => new Person(n)).ToArray();
+        var picker = new EntityPicker { ItemsSource = cities };
+        var window = new Window { Content = picker };
+        window.Show();
+        var box = picker.FindControl<AutoCompleteBox>("Box")!;
+        var clear = picker.FindControl<Button>("ClearButton")!;
+
+        void Choose(string typed, int downs)
+        {
+            box.GetVisualDescendants().OfType<TextBox>().Single().Focus();
+            window.KeyTextInput(typed);
+            for (var i = 0; i < downs; i++) window.KeyPress(Key.Down, RawInputModifiers.None);
+            window.KeyPress(Key.Enter, RawInputModifiers.None);
+        }
+
+        void AssertEmpty()
+        {
+            Assert.Null(picker.SelectedItem);
+            Assert.True(string.IsNullOrEmpty(box.Text));
+            Assert.False(clear.IsVisible);
+        }
+
+        Choose("lyo", 1);
+        Assert.Same(cities[0], picker.SelectedItem);
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        var point = clear.TranslatePoint(new Point(clear.Bounds.Width / 2, clear.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(point, MouseButton.Left, RawInputModifiers.None);
+        window.MouseUp(point, MouseButton.Left, RawInputModifiers.None);
+        AssertEmpty();
+
+        Choose("par", 2);
+        Assert.Same(cities[2], picker.SelectedItem);
+        window.KeyPress(Key.A, RawInputModifiers.Control);
+        window.KeyPress(Key.Back, RawInputModifiers.None);
+        AssertEmpty();
     }
 
     [AvaloniaFact]

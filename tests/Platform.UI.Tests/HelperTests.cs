@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using CytaVex.Apps.MVVM.Helpers;
+using CytaVex.Print.Documents;
 using Xunit;
 
 namespace Platform.UI.Tests;
@@ -40,6 +41,13 @@ public class HelperTests
     public void SearchText_matches_folded_substrings(string text, string typed, bool expected)
     {
         Assert.Equal(expected, SearchText.Matches(text, typed));
+    }
+
+    [Fact]
+    public void DocumentInlineMarkup_keeps_a_blank_token_as_text()
+    {
+        var span = Assert.Single(DocumentInlineMarkup.Parse("a {{ }} b"));
+        Assert.Equal(new InlineSpan(InlineKind.Plain, "a {{ }} b", null), span);
     }
 
     [Theory]

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Runtime.Loader;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -88,6 +90,28 @@ public class ScreenPlumbingTests
         Assert.Equal(12, NewList(13).SelectedPageSize);
         AppSettingsManager.Instance.Settings.DefaultPageSize = 12;
         AppSettingsManager.Instance.SaveSettings();
+    }
+
+    [Fact]
+    public void A_restarted_program_starts_from_the_saved_settings()
+    {
+        // A settings folder of its own, and the library loaded anew as a restarted program loads it.
+        var home = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(home, "CytaVex"));
+        File.WriteAllText(Path.Combine(home, "CytaVex", "settings.json"), "{\"DefaultPageSize\": 50}");
+        var userHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", home);
+        try
+        {
+            var restarted = new AssemblyLoadContext("restart", isCollectible: true)
+                .LoadFromAssemblyPath(typeof(AppSettingsManager).Assembly.Location);
+            dynamic instance = restarted.GetType(typeof(AppSettingsManager).FullName!)!.GetProperty("Instance")!.GetValue(null)!;
+            Assert.Equal(50, (int)instance.Settings.DefaultPageSize);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", userHome);
+        }
     }
 
     private sealed class SlowScreen : LazyLoadedViewModelBase

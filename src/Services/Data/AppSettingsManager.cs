@@ -9,11 +9,11 @@ namespace CytaVex.Apps.MVVM.Services.Data;
 /// <summary>Loads and saves <see cref="AppSettings"/> in a file under the user profile, beside the logs.</summary>
 public class AppSettingsManager
 {
-    public static AppSettingsManager Instance { get; } = new();
-
     public static string SettingsPath { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "CytaVex", "settings.json");
+
+    public static AppSettingsManager Instance { get; } = new();
 
     /// <summary>Reads the saved settings; a missing or unreadable file gives the defaults.</summary>
     public AppSettingsManager()
