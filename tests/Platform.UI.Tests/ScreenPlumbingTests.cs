@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using CytaVex.Apps.MVVM.Controls;
 using CytaVex.Apps.MVVM.Services.Data;
 using CytaVex.Apps.MVVM.ViewModels;
@@ -133,16 +134,23 @@ public class ScreenPlumbingTests
     public void A_lazy_screen_loads_once_and_its_panel_shows_it_loaded()
     {
         var screen = new SlowScreen();
-        var panel = new LazyLoadingPanel { Content = new Border { DataContext = screen } };
+        var content = new Border { DataContext = screen };
+        var panel = new LazyLoadingPanel { Content = content };
         var window = new Window { Content = panel };
         window.Show();
         Dispatcher.UIThread.RunJobs();
+        var placeholder = panel.GetVisualDescendants().OfType<TextBlock>().Single();
         Assert.DoesNotContain(":loaded", panel.Classes);
+        Assert.Equal("Loading…", placeholder.Text);
+        Assert.True(placeholder.IsEffectivelyVisible);
+        Assert.False(content.IsEffectivelyVisible);
 
         screen.Finish.SetResult();
         Dispatcher.UIThread.RunJobs();
         Assert.True(screen.IsLoaded);
         Assert.Contains(":loaded", panel.Classes);
+        Assert.False(placeholder.IsEffectivelyVisible);
+        Assert.True(content.IsEffectivelyVisible);
         Assert.Equal(1, screen.Loads);
         window.Close();
     }

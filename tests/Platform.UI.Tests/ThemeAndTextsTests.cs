@@ -6,6 +6,8 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.LogicalTree;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Avalonia.Threading;
@@ -66,6 +68,62 @@ public class ThemeAndTextsTests
         new AlertWindow().Show();
         new ConfirmationWindow().Show();
         Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public void The_theme_styles_what_the_library_marks()
+    {
+        var picker = new EntityPicker { Text = "Lyon" };
+        var tab = new TabHeader { Icon = Avalonia.Media.Geometry.Parse("M0,0 H10 V10 Z"), Text = "Tab" };
+        var overflow = new ToolbarOverflow();
+        var note = new AiFieldNote { IsGuessed = true };
+        var block = new TextBlock();
+        CytaVex.Apps.MVVM.Helpers.InlineMarkup.SetText(block, "Dear {{client}}");
+        var tabs = new ScrollableTabControl
+        {
+            Width = 300,
+            ItemsSource = Enumerable.Range(1, 12).Select(i => new TabItem { Header = $"Tab {i}" }).ToList(),
+        };
+        var window = Show(new StackPanel { Children = { picker, tab, overflow, note, block, tabs } });
+
+        // Close buttons show their glyph at the right end.
+        var clear = picker.FindControl<Button>("ClearButton")!;
+        Assert.Equal(HorizontalAlignment.Right, clear.HorizontalAlignment);
+        Assert.True(clear.Bounds.Right > picker.Bounds.Width - 40);
+        Assert.NotNull(clear.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().Single().Fill);
+        var picking = new CompanyDocumentPickerView();
+        Show(picking);
+        Assert.NotNull(picking.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().Single().Fill);
+
+        Assert.NotNull(tab.GetVisualDescendants().OfType<Avalonia.Controls.Shapes.Path>().Single().Fill);
+        Assert.NotNull(((Border)overflow.FindControl<Popup>("Flyout")!.Child!).Background);
+        Assert.NotNull(note.GetVisualDescendants().OfType<Border>().First(b => b.Classes.Contains("Chip")).Background);
+        Assert.NotNull(block.GetLogicalDescendants().OfType<Border>().Single().Background);
+
+        // A destructive confirmation differs from a safe one, and the spinner shows while it runs.
+        Button Confirm(ConfirmationNature nature, out ConfirmationViewModel model)
+        {
+            model = new ConfirmationViewModel(() => Task.CompletedTask, "Sure?", nature);
+            var confirmation = new ConfirmationWindow { DataContext = model };
+            confirmation.Show();
+            return confirmation.GetVisualDescendants().OfType<Button>().Last();
+        }
+        var safe = Confirm(ConfirmationNature.Safe, out _);
+        var destructive = Confirm(ConfirmationNature.Destructive, out var running);
+        Assert.NotEqual(safe.Background, destructive.Background);
+        running.IsLoading = true;
+        Dispatcher.UIThread.RunJobs();
+        var spinner = TopLevel.GetTopLevel(destructive)!.GetVisualDescendants().OfType<Viewbox>().Single(v => v.Classes.Contains("CircularRotateLoading"));
+        Assert.True(spinner.IsEffectivelyVisible);
+        Assert.NotNull(spinner.Child);
+
+        // A click beside the arrow's chevron still scrolls.
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        var arrow = Part<Button>(tabs, "PART_ScrollRightButton");
+        var corner = arrow.TranslatePoint(new Point(2, 2), window)!.Value;
+        window.MouseDown(corner, MouseButton.Left);
+        window.MouseUp(corner, MouseButton.Left);
+        Assert.True(Part<ScrollViewer>(tabs, "PART_TabsScroller").Offset.X > 0);
     }
 
     /// <summary>A missing resource leaves its property unset without a word, so the keys are checked one by one.</summary>
