@@ -4,6 +4,7 @@ using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Data;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -11,6 +12,7 @@ using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CytaVex.Apps.MVVM.Controls;
+using ReactiveUI;
 using Xunit;
 
 namespace Platform.UI.Tests;
@@ -62,6 +64,40 @@ public class ControlTests
         toggle.Mode = ListViewMode.Timeline;
         toggle.ShowTimeline = false;
         Assert.Equal(ListViewMode.List, toggle.Mode);
+    }
+
+    public sealed class TabsModel : ReactiveObject
+    {
+        private string? _key;
+        public string? Key { get => _key; set => this.RaiseAndSetIfChanged(ref _key, value); }
+    }
+
+    [AvaloniaFact]
+    public void SegmentedTabHeader_keeps_one_active_segment_in_step_with_the_bound_key()
+    {
+        var items = new[] { "day", "week", "month" }.Select(key => new SegmentedTabItem(key) { Text = key.ToUpper() }).ToArray();
+        var model = new TabsModel { Key = "day" };
+        var header = new SegmentedTabHeader { Items = items };
+        header.Bind(SegmentedTabHeader.ActiveKeyProperty, new Binding(nameof(TabsModel.Key)) { Source = model });
+        var window = new Window { Content = header };
+        window.Show();
+        var segments = header.GetVisualDescendants().OfType<Button>().ToArray();
+        bool[] Active() => items.Select(item => item.IsActive).ToArray();
+        Assert.Equal(new[] { "DAY", "WEEK", "MONTH" }, segments.Select(b => b.Content));
+        Assert.Equal(new[] { true, false, false }, Active());
+
+        AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        var point = segments[1].TranslatePoint(new Point(segments[1].Bounds.Width / 2, segments[1].Bounds.Height / 2), window)!.Value;
+        window.MouseDown(point, MouseButton.Left, RawInputModifiers.None);
+        window.MouseUp(point, MouseButton.Left, RawInputModifiers.None);
+        Assert.Equal("week", model.Key);
+        Assert.Equal(new[] { false, true, false }, Active());
+        Assert.Contains("Active", segments[1].Classes);
+
+        model.Key = "month";
+        Assert.Equal(new[] { false, false, true }, Active());
+        model.Key = "year";
+        Assert.Equal(new[] { false, false, false }, Active());
     }
 
     public record Person(string Name);

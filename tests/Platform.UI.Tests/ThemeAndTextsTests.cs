@@ -57,7 +57,7 @@ public class ThemeAndTextsTests
             new ListViewToggle(), new PaginationFooter(), new RecordTrail(), new SaveErrorBanner(), new TabHeader(),
             new ToolbarAction(), new ToolbarOverflow(), new YearStepper(), new AiFieldNote(), new MinimalDatePicker(),
             new PicturesGallery(), new ScrollableTabControl(), new LazyLoadingPanel(), new AddEditDocumentView(),
-            new CompanyDocumentPickerView(), new ConfirmSliderView(), new AiActionPanelView(),
+            new CompanyDocumentPickerView(), new ConfirmSliderView(), new AiActionPanelView(), new SegmentedTabHeader(),
         };
         var window = Show(new StackPanel());
         foreach (var control in controls)
