@@ -84,7 +84,8 @@ public class ThemeAndTextsTests
             Width = 300,
             ItemsSource = Enumerable.Range(1, 12).Select(i => new TabItem { Header = $"Tab {i}" }).ToList(),
         };
-        var window = Show(new StackPanel { Children = { picker, tab, overflow, note, block, tabs } });
+        var destructive = new ToolbarAction { Text = "Delete", IsDestructive = true };
+        var window = Show(new StackPanel { Children = { picker, tab, overflow, note, block, tabs, destructive } });
 
         // Close buttons show their glyph at the right end.
         var clear = picker.FindControl<Button>("ClearButton")!;
@@ -109,16 +110,18 @@ public class ThemeAndTextsTests
             return confirmation.GetVisualDescendants().OfType<Button>().Last();
         }
         var safe = Confirm(ConfirmationNature.Safe, out _);
-        var destructive = Confirm(ConfirmationNature.Destructive, out var running);
-        Assert.NotEqual(safe.Background, destructive.Background);
+        var deleting = Confirm(ConfirmationNature.Destructive, out var running);
+        Assert.NotEqual(safe.Background, deleting.Background);
         running.IsLoading = true;
         Dispatcher.UIThread.RunJobs();
-        var spinner = TopLevel.GetTopLevel(destructive)!.GetVisualDescendants().OfType<Viewbox>().Single(v => v.Classes.Contains("CircularRotateLoading"));
+        var spinner = TopLevel.GetTopLevel(deleting)!.GetVisualDescendants().OfType<Viewbox>().Single(v => v.Classes.Contains("CircularRotateLoading"));
         Assert.True(spinner.IsEffectivelyVisible);
         Assert.NotNull(spinner.Child);
 
-        // A click beside the arrow's chevron still scrolls.
+        // A destructive action turns red under the pointer; a click beside an arrow's chevron still scrolls.
         AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        window.MouseMove(destructive.TranslatePoint(new Point(20, 10), window)!.Value);
+        Assert.Equal(Avalonia.Media.Color.Parse("#D93025"), ((Avalonia.Media.ISolidColorBrush)destructive.GetVisualDescendants().OfType<TextBlock>().First().Foreground!).Color);
         var arrow = Part<Button>(tabs, "PART_ScrollRightButton");
         var corner = arrow.TranslatePoint(new Point(2, 2), window)!.Value;
         window.MouseDown(corner, MouseButton.Left);
