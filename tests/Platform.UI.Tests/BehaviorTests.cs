@@ -237,19 +237,12 @@ public class BehaviorTests
         window.Show();
         AvaloniaHeadlessPlatform.ForceRenderTimerTick();
 
-        void ClickOn(Visual target)
-        {
-            var point = target.TranslatePoint(new Point(target.Bounds.Width / 2, target.Bounds.Height / 2), window)!.Value;
-            window.MouseDown(point, MouseButton.Left, RawInputModifiers.None);
-            window.MouseUp(point, MouseButton.Left, RawInputModifiers.None);
-        }
-
         var second = grid.GetVisualDescendants().OfType<DataGridCell>().First(c => c.DataContext == rows[1]);
-        ClickOn(second);
+        TestApp.Click(window, second);
         Assert.Same(rows[1], command.Parameter);
         Assert.Same(rows[1], behavior.SelectedItem);
 
-        ClickOn(grid.GetVisualDescendants().OfType<Button>().First(b => b.DataContext == rows[0]));
+        TestApp.Click(window, grid.GetVisualDescendants().OfType<Button>().First(b => b.DataContext == rows[0]));
         Assert.Null(behavior.SelectedItem);
         Assert.Equal(1, command.Runs);
     }

@@ -87,9 +87,7 @@ public class ControlTests
         Assert.Equal(new[] { true, false, false }, Active());
 
         AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        var point = segments[1].TranslatePoint(new Point(segments[1].Bounds.Width / 2, segments[1].Bounds.Height / 2), window)!.Value;
-        window.MouseDown(point, MouseButton.Left, RawInputModifiers.None);
-        window.MouseUp(point, MouseButton.Left, RawInputModifiers.None);
+        TestApp.Click(window, segments[1]);
         Assert.Equal("week", model.Key);
         Assert.Equal(new[] { false, true, false }, Active());
         Assert.Contains("Active", segments[1].Classes);
@@ -184,9 +182,7 @@ public class ControlTests
         Choose("lyo", 1);
         Assert.Same(cities[0], picker.SelectedItem);
         AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-        var point = clear.TranslatePoint(new Point(clear.Bounds.Width / 2, clear.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(point, MouseButton.Left, RawInputModifiers.None);
-        window.MouseUp(point, MouseButton.Left, RawInputModifiers.None);
+        TestApp.Click(window, clear);
         AssertEmpty();
 
         Choose("par", 2);

@@ -1,7 +1,10 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Input;
 using Avalonia.Markup.Xaml.Styling;
 using Avalonia.ReactiveUI;
+using Avalonia.Threading;
 using Avalonia.Themes.Fluent;
 using CytaVex.Apps.MVVM.Services.Application;
 using CytaVex.Apps.MVVM.Services.Localization;
@@ -41,5 +44,14 @@ public class TestApp : Application
         var services = new ServiceCollection();
         register(services);
         ApplicationServiceProvider.ServiceProvider = services.BuildServiceProvider();
+    }
+
+    /// <summary>A left click with pointer events at the middle of <paramref name="control"/>, as a user clicks.</summary>
+    public static void Click(Window window, Control control)
+    {
+        var center = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(center, MouseButton.Left);
+        window.MouseUp(center, MouseButton.Left);
+        Dispatcher.UIThread.RunJobs();
     }
 }

@@ -37,14 +37,6 @@ public class ThemeAndTextsTests
     private static T Part<T>(Control control, string name) where T : Control
         => control.GetVisualDescendants().OfType<T>().Single(c => c.Name == name);
 
-    private static void Click(Window window, Control control)
-    {
-        var center = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
-        window.MouseDown(center, MouseButton.Left);
-        window.MouseUp(center, MouseButton.Left);
-        Dispatcher.UIThread.RunJobs();
-    }
-
     private static IEnumerable<string?> Texts(Control control)
         => control.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text);
 
@@ -190,7 +182,7 @@ public class ThemeAndTextsTests
         }
         Assert.Equal(new DateTime(2024, 5, 3), picker.SelectedDate);
 
-        Click(window, Part<ToggleButton>(picker, "PART_Button"));
+        TestApp.Click(window, Part<ToggleButton>(picker, "PART_Button"));
         var popup = Part<Popup>(picker, "PART_Popup");
         Assert.True(popup.IsOpen);
         var calendar = (Calendar)popup.Child!;
@@ -216,10 +208,10 @@ public class ThemeAndTextsTests
         var window = Show(gallery);
         Assert.Equal(pictures.Take(3), gallery.VisiblePictures!);
 
-        Click(window, Part<Button>(gallery, "PART_NextButton"));
+        TestApp.Click(window, Part<Button>(gallery, "PART_NextButton"));
         Assert.Equal(new[] { pictures[3], pictures[4], pictures[0] }, gallery.VisiblePictures!);
 
-        Click(window, gallery.GetVisualDescendants().OfType<Image>().First());
+        TestApp.Click(window, gallery.GetVisualDescendants().OfType<Image>().First());
         Assert.Same(pictures[3], clicked);
     }
 
@@ -237,7 +229,7 @@ public class ThemeAndTextsTests
         Assert.Contains(":scrollable", tabs.Classes);
         Assert.Contains("Content 1", Texts(tabs));
 
-        Click(window, Part<Button>(tabs, "PART_ScrollRightButton"));
+        TestApp.Click(window, Part<Button>(tabs, "PART_ScrollRightButton"));
         Assert.True(Part<ScrollViewer>(tabs, "PART_TabsScroller").Offset.X > 0);
     }
 }
