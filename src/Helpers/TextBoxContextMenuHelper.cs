@@ -28,8 +28,12 @@ public static class TextBoxContextMenuHelper
     {
         try
         {
-            // Copy first, so the selection is read before Text changes.
-            await CopyToClipboardAsync(textbox);
+            // Copy first, so the selection is read before Text changes. Text that could not be
+            // copied is not removed either, so nothing is lost.
+            if (!await CopyToClipboardAsync(textbox))
+            {
+                return;
+            }
             // The selection can run backwards: start 8 and end 3 remove 5 characters from index 3.
             int start = Math.Min(textbox.SelectionStart, textbox.SelectionEnd);
             int end = Math.Max(textbox.SelectionStart, textbox.SelectionEnd);
@@ -95,22 +99,23 @@ public static class TextBoxContextMenuHelper
 
         return await clipboard.GetTextAsync() ?? string.Empty;
     }
-    private static async Task CopyToClipboardAsync(TextBox textbox)
+    private static async Task<bool> CopyToClipboardAsync(TextBox textbox)
     {
         var selectedText = textbox?.SelectedText;
         // Whitespace-only selections are not copied.
         if (string.IsNullOrWhiteSpace(selectedText))
         {
-            return;
+            return false;
         }
 
         var clipboard = TopLevel.GetTopLevel(textbox)?.Clipboard;
         if (clipboard is null)
         {
-            return;
+            return false;
         }
 
         await clipboard.SetTextAsync(selectedText);
+        return true;
     }
 
 }

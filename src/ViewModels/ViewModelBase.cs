@@ -109,13 +109,17 @@ namespace CytaVex.Apps.MVVM.ViewModels
             IsShowSaveError = true;
             // This is not awaited. The continuation runs only on fault, so a failure while hiding
             // is logged instead of going unobserved.
-            HideSaveErrorAsync(errorText, errorStayDurationInSeconds).ContinueWith(task =>
+            HideSaveErrorAsync(++_saveErrorShows, errorStayDurationInSeconds).ContinueWith(task =>
             {
                 AppLog.Error(task.Exception, "Failed to hide the inline error banner");
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
-        private async Task HideSaveErrorAsync(string shown, int errorStayDurationInSeconds)
+        // Counts the banners shown, so a timer can tell its own banner from a later one with the
+        // same text.
+        private int _saveErrorShows;
+
+        private async Task HideSaveErrorAsync(int shown, int errorStayDurationInSeconds)
         {
             await Task.Delay(TimeSpan.FromSeconds(errorStayDurationInSeconds));
             // The hop keeps the property writes on the UI thread, wherever the delay resumes.
@@ -124,7 +128,7 @@ namespace CytaVex.Apps.MVVM.ViewModels
                 // A newer error replaced this one while it was counting down:
                 // that one owns the bar now and schedules its own hiding, so
                 // this timer must not wipe it out.
-                if (!string.Equals(SaveErrorText, shown, StringComparison.Ordinal))
+                if (_saveErrorShows != shown)
                 {
                     return;
                 }

@@ -295,7 +295,9 @@ namespace CytaVex.Apps.MVVM.Controls.Ai
                 Warning = Join(LanguageLocalizer.Instance["AiDocSupplierCreationFailed"], _letterheadFindings);
                 return;
             }
-            if (created is null)
+            // A result that arrives after another document was matched, or after Forget, is not
+            // shown for the document now on screen.
+            if (created is null || _letterhead != letterhead)
                 return;
 
             // The new supplier counts as a name match. Warning drops any tax-identifier conflict

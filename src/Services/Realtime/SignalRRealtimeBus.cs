@@ -120,6 +120,11 @@ public sealed class SignalRRealtimeBus : IRealtimeBus, IAsyncDisposable
     {
         _identity = (userId, userName, companyId);
 
+        // Stops any previous connection first, so a second start, for instance after a database
+        // switch, replaces the hub rather than running two, and a start that connects nowhere
+        // leaves none behind.
+        await StopAsync();
+
         // Realtime is on unless configuration sets it to false explicitly.
         if (!_configuration.GetValue<bool>("Realtime:Enabled", true))
         {
@@ -133,10 +138,6 @@ public sealed class SignalRRealtimeBus : IRealtimeBus, IAsyncDisposable
             Log.Information("Realtime: no hub address could be derived from the connection string.");
             return;
         }
-
-        // Stops any previous connection first, so a second start, for instance after a database
-        // switch, replaces the hub rather than running two.
-        await StopAsync();
 
         var connection = new HubConnectionBuilder()
             .WithUrl(endpoint)

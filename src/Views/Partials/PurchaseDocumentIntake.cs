@@ -99,8 +99,10 @@ public sealed class PurchaseDocumentIntake : ReactiveObject
                 return;
             }
 
-            // The new proposal becomes the one RecordDecision answers, and it accepts a single
+            // An earlier proposal still undecided is counted as declined, as Forget does. The new
+            // proposal then becomes the one RecordDecision answers, and it accepts a single
             // decision again.
+            RecordDecision(AiDecision.Declined);
             JournalEntryId = extraction.JournalEntryId;
             _decided = false;
             KindText = string.Format(LanguageLocalizer.Instance["AiDocKindReadFormat"],
