@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.ComponentModel;
+using System.Runtime.CompilerServices;
 using Avalonia;
 using Avalonia.Controls;
 using CytaVex.Apps.MVVM.Models;
@@ -21,10 +22,10 @@ namespace CytaVex.Apps.MVVM.Behaviors
             AvaloniaProperty.RegisterAttached<DataGridColumn, string>("Key", typeof(ColumnVisibility));
 
         /// <summary>
-        /// There is one wiring per grid. The entry holds the grid until Options is cleared or
-        /// replaced.
+        /// There is one wiring per grid. The table does not keep the grid alive, so the grid of a
+        /// closed view goes with it even when its Options were never cleared.
         /// </summary>
-        private static readonly Dictionary<DataGrid, Wiring> Wirings = new();
+        private static readonly ConditionalWeakTable<DataGrid, Wiring> Wirings = new();
 
         static ColumnVisibility()
         {
@@ -50,7 +51,7 @@ namespace CytaVex.Apps.MVVM.Behaviors
                 return;
 
             var wiring = new Wiring(grid, set);
-            Wirings[grid] = wiring;
+            Wirings.AddOrUpdate(grid, wiring);
             wiring.Attach();
         }
 

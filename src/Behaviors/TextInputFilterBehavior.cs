@@ -130,10 +130,9 @@ namespace CytaVex.Apps.MVVM.Behaviors
                                 {
                                     Dispatcher.UIThread.Post(() =>
                                     {
-                                        // Written with the invariant culture, so in a culture that
-                                        // uses a comma as the decimal separator a fractional
-                                        // minimum appears with a dot.
-                                        numeric.Text = numeric.Minimum.ToString(CultureInfo.InvariantCulture);
+                                        // Written with the control's own number format, which is
+                                        // also the one its text is parsed with.
+                                        numeric.Text = numeric.Minimum.ToString(numeric.NumberFormat);
                                     });
                                 }
                             });
@@ -279,7 +278,7 @@ namespace CytaVex.Apps.MVVM.Behaviors
                 // text; HandleNumericPasteAsync applies it only if the result is valid.
                 case Key.V when e.KeyModifiers.HasFlag(KeyModifiers.Control):
                     e.Handled = true;
-                    HandleNumericPasteAsync(tb, text, selStart, selEnd);
+                    HandleNumericPasteAsync(tb, text, selStart, selEnd, AllowDecimal(sender));
                     return;
             }
 
@@ -298,8 +297,10 @@ namespace CytaVex.Apps.MVVM.Behaviors
             }
 
             //  Validation numérique:autorise decimal
+            // Only a key that changes the text is checked, so Tab, the arrows and other keys pass
+            // whatever the text already holds, such as a negative value.
             string pattern = $@"^\d*([{Regex.Escape(DecimalSeparator)}]\d*)*$";
-            if (!Regex.IsMatch(finalText, pattern))
+            if (finalText != text && !Regex.IsMatch(finalText, pattern))
             {
                 e.Handled = true;
             }
@@ -309,7 +310,7 @@ namespace CytaVex.Apps.MVVM.Behaviors
         /// async void: failures cannot reach the caller, so every exception is caught and discarded
         /// and a failed paste leaves the text unchanged.
         /// </summary>
-        private static async void HandleNumericPasteAsync(TextBox tb, string currentText, int selStart, int selEnd)
+        private static async void HandleNumericPasteAsync(TextBox tb, string currentText, int selStart, int selEnd, bool allowDecimal)
         {
             try
             {
@@ -330,7 +331,8 @@ namespace CytaVex.Apps.MVVM.Behaviors
                 }
 
                 // Valide numérique:autorise decimal
-                string pattern = $@"^\d*([{Regex.Escape(DecimalSeparator)}]\d*)*$";
+                // As when typing: one separator at most, and none in an integer field.
+                string pattern = allowDecimal ? $@"^\d*([{Regex.Escape(DecimalSeparator)}]\d*)?$" : @"^\d*$";
                 if (!Regex.IsMatch(finalText, pattern))
                 {
                     return; // Rejet silencieux

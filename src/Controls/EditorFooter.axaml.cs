@@ -103,9 +103,10 @@ public partial class EditorFooter : UserControl
     }
 
     // A local copy makes the check and the execute use the same command, even if the property
-    // changes in between.
+    // changes in between. A primary button disabled through IsPrimaryEnabled is not run by Enter
+    // either.
     var primaryCommand = PrimaryCommand;
-    if (primaryCommand?.CanExecute(null) != true)
+    if (!IsPrimaryEnabled || primaryCommand?.CanExecute(null) != true)
     {
       return;
     }

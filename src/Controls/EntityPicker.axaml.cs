@@ -248,10 +248,7 @@ public partial class EntityPicker : UserControl
             Box.SelectedItem = SelectedItem;
             Box.Text = SelectedItem == null ? string.Empty : DisplayOf(SelectedItem);
             _syncing = false;
-            if (SelectedItem != null)
-            {
-                SetCurrentValue(TextProperty, Box.Text);
-            }
+            SetCurrentValue(TextProperty, Box.Text);
             UpdateClearButton();
             // Background priority lets pending text and caret updates run first, so the reset to
             // the start is not undone.
@@ -282,10 +279,7 @@ public partial class EntityPicker : UserControl
             }
         }
 
-        RefreshSuggestions(typed);
-        UpdateClearButton();
-
-        // This runs after the refresh, so the list built for the empty text may still carry the
+        // This runs before the refresh, so the list built for the empty text no longer carries the
         // item being dropped here.
         if (string.IsNullOrEmpty(typed) && SelectedItem != null)
         {
@@ -294,6 +288,9 @@ public partial class EntityPicker : UserControl
             _syncing = false;
             UpdateClearButton();
         }
+
+        RefreshSuggestions(typed);
+        UpdateClearButton();
     }
 
     // Montre la liste à l'ouverture du champ avec la saisie courante.

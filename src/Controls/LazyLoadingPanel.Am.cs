@@ -13,6 +13,11 @@ namespace CytaVex.Apps.MVVM.Controls
     [PseudoClasses(":loaded")]
     public class LazyLoadingPanel : ContentControl
     {
+        // The child and model whose events are hooked now, so that they are unhooked when either
+        // is replaced.
+        private Control? _child;
+        private ILazyLoaderViewModel? _viewModel;
+
         public LazyLoadingPanel()
         {
             this.GetObservable(ContentControl.ContentProperty).Subscribe(OnContentChanged);
@@ -20,6 +25,12 @@ namespace CytaVex.Apps.MVVM.Controls
 
         private void OnContentChanged(object? newContent)
         {
+            if (_child != null)
+            {
+                _child.DataContextChanged -= OnChildDataContextChanged;
+            }
+            Detach();
+
             if (newContent is not Control childControl)
             {
                 Refresh(null, null);
@@ -30,29 +41,46 @@ namespace CytaVex.Apps.MVVM.Controls
 
             // Rebinding on a DataContext change re-reads the model, because the loaded state
             // depends on whichever model is current.
-            childControl.DataContextChanged += (_, _) =>
-            {
-                Attach(childControl);
-            };
+            childControl.DataContextChanged += OnChildDataContextChanged;
+        }
+
+        private void OnChildDataContextChanged(object? sender, EventArgs e)
+        {
+            Detach();
+            Attach((Control)sender!);
         }
 
         private void Attach(Control childControl)
         {
             var viewModel = childControl.DataContext as ILazyLoaderViewModel;
+            _child = childControl;
+            _viewModel = viewModel;
 
             Refresh(childControl, viewModel);
 
             if (viewModel != null)
             {
-                viewModel.LoadedEvent += (_, _) =>
-                    Refresh(childControl, viewModel);
+                viewModel.LoadedEvent += OnLoadedChanged;
             }
 
-            childControl.Loaded += (_, _) =>
-            {
-                Refresh(childControl, viewModel);
-            };
+            childControl.Loaded += OnLoadedChanged;
         }
+
+        private void Detach()
+        {
+            if (_viewModel != null)
+            {
+                _viewModel.LoadedEvent -= OnLoadedChanged;
+            }
+            if (_child != null)
+            {
+                _child.Loaded -= OnLoadedChanged;
+            }
+            _child = null;
+            _viewModel = null;
+        }
+
+        private void OnLoadedChanged(object? sender, EventArgs e) => Refresh(_child, _viewModel);
 
         private void Refresh(Control? childControl, ILazyLoaderViewModel? viewModel)
         {

@@ -33,7 +33,7 @@ public partial class MinimalDatePicker : ContentControl
         AvaloniaProperty.Register<MinimalDatePicker, DateTime?>(
             nameof(SelectedDate),
             defaultValue: null,
-            defaultBindingMode: Avalonia.Data.BindingMode.OneWay);
+            defaultBindingMode: Avalonia.Data.BindingMode.TwoWay);
 
     /// <summary>
     /// Initializes a new instance of the MinimalDatePicker class using the current culture's short date pattern.
@@ -87,7 +87,7 @@ public partial class MinimalDatePicker : ContentControl
     private const char EditableSlot = '0';
 
     /// <summary>
-    /// The date last taken over from the calendar.
+    /// The date last taken over from the calendar, or the one the calendar last opened on.
     /// </summary>
     private DateTime? _previousDate;
 
@@ -164,6 +164,7 @@ public partial class MinimalDatePicker : ContentControl
                                 }
 
                                 _calendar.SelectedDate = SelectedDate;
+                                _previousDate = SelectedDate;
                             });
                         }
                     }
@@ -481,7 +482,7 @@ public partial class MinimalDatePicker : ContentControl
         if (_calendar is null || _isUpdating) return;
         // Comparing with _previousDate ignores taps that leave the calendar selection unchanged,
         // such as navigation taps or a second tap on the same day. Only dates taken from the
-        // calendar are recorded in _previousDate.
+        // calendar, or shown by it when it opens, are recorded in _previousDate.
         if (!_calendar.SelectedDate.HasValue || _calendar.SelectedDate == _previousDate) return;
 
         // The popup is closed and the value is applied after the tap has finished being processed
@@ -531,14 +532,14 @@ public partial class MinimalDatePicker : ContentControl
     /// <returns>The mask.</returns>
     private static string ConvertDatePatternToMask(string pattern)
     {
-        // Each day and month run becomes two digit slots and every year run becomes four, whatever
-        // its length. For example, "d.M.yyyy" becomes "00.00.0000". Literal separators are copied
-        // unchanged.
+        // Each day and month run becomes two digit slots, and a year run four, or two when it is
+        // shorter than four letters, as in GetNormalizedFormat. For example, "d.M.yyyy" becomes
+        // "00.00.0000". Literal separators are copied unchanged.
         return DatePatternRegex().Replace(pattern, m => m.Value[0] switch
         {
             'M' => "00",
             'd' => "00",
-            'y' => "0000",
+            'y' => m.Length >= 4 ? "0000" : "00",
             _ => m.Value
         });
     }

@@ -27,6 +27,7 @@ namespace CytaVex.Apps.MVVM.Controls
         private int _visibleCount = 1;
         private int _startIndex;
         private DispatcherTimer? _autoShiftTimer;
+        private INotifyCollectionChanged? _observedPictures;
 
         protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
         {
@@ -63,23 +64,15 @@ namespace CytaVex.Apps.MVVM.Controls
             this.GetObservable(BoundsProperty).Subscribe(_ => RecalculateVisiblePictures());
             this.GetObservable(PicturesProperty).Subscribe(pictures =>
             {
-                if (pictures is INotifyCollectionChanged cc)
+                // Only the current collection is followed; a replaced one no longer moves the window.
+                if (_observedPictures != null)
                 {
-                    cc.CollectionChanged += (_, s) =>
-                    {
-                        // On an Add, the first new picture becomes the start of the window; any
-                        // other change, or an unknown index (-1), returns to the start.
-                        if (s != null && s.Action == NotifyCollectionChangedAction.Add && s.NewStartingIndex >= 0)
-                        {
-                            _startIndex = s.NewStartingIndex;
-                        }
-                        else
-                        {
-                            _startIndex = 0;
-                        }
-                        RecalculateVisiblePictures();
-                        ResetAutoShiftTimer();
-                    };
+                    _observedPictures.CollectionChanged -= OnPicturesCollectionChanged;
+                }
+                _observedPictures = pictures as INotifyCollectionChanged;
+                if (_observedPictures != null)
+                {
+                    _observedPictures.CollectionChanged += OnPicturesCollectionChanged;
                 }
 
                 // A newly assigned collection always starts from its first picture.
@@ -91,6 +84,36 @@ namespace CytaVex.Apps.MVVM.Controls
             // Runs after the subscriptions, whose first calls find no timer yet, so the timer
             // starts here.
             SetupAutoShiftTimer();
+        }
+
+        private void OnPicturesCollectionChanged(object? sender, NotifyCollectionChangedEventArgs s)
+        {
+            // On an Add, the first new picture becomes the start of the window; any
+            // other change, or an unknown index (-1), returns to the start.
+            if (s != null && s.Action == NotifyCollectionChangedAction.Add && s.NewStartingIndex >= 0)
+            {
+                _startIndex = s.NewStartingIndex;
+            }
+            else
+            {
+                _startIndex = 0;
+            }
+            RecalculateVisiblePictures();
+            ResetAutoShiftTimer();
+        }
+
+        protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnAttachedToVisualTree(e);
+            // Shown again after a removal, the gallery resumes its automatic shift.
+            ResetAutoShiftTimer();
+        }
+
+        protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
+        {
+            base.OnDetachedFromVisualTree(e);
+            // A running timer would keep the removed gallery and its pictures alive.
+            _autoShiftTimer?.Stop();
         }
 
         private void SetupAutoShiftTimer()

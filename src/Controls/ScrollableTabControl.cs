@@ -44,6 +44,8 @@ public class ScrollableTabControl : TabControl
 
     protected override void OnApplyTemplate(TemplateAppliedEventArgs e)
     {
+        base.OnApplyTemplate(e);
+
         TabsScrollerPart = e.NameScope.Find<ScrollViewer>("PART_TabsScroller");
         TabsScrollerPart?.ApplyTemplate();
 

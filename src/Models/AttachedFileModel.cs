@@ -1,3 +1,4 @@
+using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System;
 
@@ -6,7 +7,7 @@ namespace CytaVex.Apps.MVVM.Models;
 /// <summary>
 /// A file attached by the user: its id, display name and absolute path.
 /// </summary>
-public class AttachedFileModel
+public class AttachedFileModel : ReactiveObject
 {
     public Guid Id { get; set; }
 

@@ -48,6 +48,8 @@ public class AddEditDocumentTests
         await vm.SaveCommand.Execute();
         Assert.Equal(("Passport", Types[0], path), (saved.Name, saved.Type, saved.File.AbsolutePath));
         Assert.True(closed.IsCompleted);
+        // A view bound to the attached file's name hears of a rename.
+        Assert.PropertyChanged(saved.File, nameof(saved.File.Name), () => saved.File.Name = "renamed.pdf");
         File.Delete(path);
     }
 

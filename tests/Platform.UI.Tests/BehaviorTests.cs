@@ -156,6 +156,19 @@ public class BehaviorTests
         Assert.True(NumericRange.Parse("7,7").Contains(7));
     }
 
+    [AvaloniaFact]
+    public void Numeric_filter_lets_navigation_keys_through()
+    {
+        var (window, box) = Shown(tb =>
+        {
+            TextInputFilterBehavior.SetNumericType(tb, NumericType.Integer);
+            TextInputFilterBehavior.SetEnableNumericInputFilter(tb, true);
+        }, "-5");
+        window.KeyPress(Key.Left, RawInputModifiers.None);
+        Assert.Equal(1, box.CaretIndex);
+
+    }
+
     [AvaloniaTheory]
     [InlineData("20", 2, 2, "0", "200")]   // the bounds are inclusive
     [InlineData("20", 2, 2, "1", "20")]
@@ -306,5 +319,27 @@ public class BehaviorTests
         Assert.False(name.IsVisible);
         nameOption.IsVisible = true;
         Assert.False(name.IsVisible);
+
+        // A grid dropped with its options still set is not kept alive.
+        Assert.False(Collected(() =>
+        {
+            var dropped = new DataGrid();
+            ColumnVisibility.SetOptions(dropped, new ColumnVisibilitySet([new ColumnOption("name", "Name")]));
+            return dropped;
+        }).IsAlive);
+    }
+
+    /// <summary>Makes an object, lets it go and collects garbage; the reference says whether it survived.</summary>
+    internal static WeakReference Collected(Func<object> make)
+    {
+        var reference = new Func<WeakReference>(() => new WeakReference(make()))();
+        for (var i = 0; i < 3; i++)
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+        return reference;
     }
 }

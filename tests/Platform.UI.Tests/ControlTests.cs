@@ -134,6 +134,11 @@ public class ControlTests
         Assert.Null(picker.SelectedItem);
         Assert.Equal("", picker.Text);
         Assert.False(clear.IsVisible);
+        // A choice dropped from outside, as by a bound model, empties the text as well.
+        picker.SelectedItem = people[0];
+        picker.SelectedItem = null;
+        Assert.Equal("", box.Text);
+        Assert.Equal("", picker.Text);
 
         // Typed text that matched nothing is dropped on leaving, unless free text is allowed.
         box.Text = "Zed";
@@ -233,6 +238,13 @@ public class ControlTests
         command.CanRun = false;
         Enter(last);
         Assert.Equal(1, command.Runs);
+
+        // A primary button the form disabled is not run by Enter, even with a runnable command.
+        command.CanRun = true;
+        footer.IsPrimaryEnabled = false;
+        Enter(last);
+        Assert.Equal(1, command.Runs);
+        footer.IsPrimaryEnabled = true;
 
         // Once the footer leaves the form, Enter no longer reaches it.
         command.CanRun = true;

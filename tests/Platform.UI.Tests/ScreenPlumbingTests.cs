@@ -152,6 +152,22 @@ public class ScreenPlumbingTests
         Assert.False(placeholder.IsEffectivelyVisible);
         Assert.True(content.IsEffectivelyVisible);
         Assert.Equal(1, screen.Loads);
+
+        // Only the current model of the current child counts: an earlier model that finishes
+        // later, or the replaced child's new model, leaves the state alone.
+        var earlier = new SlowScreen();
+        content.DataContext = earlier;
+        content.DataContext = new SlowScreen();
+        earlier.Finish.SetResult();
+        Dispatcher.UIThread.RunJobs();
+        Assert.DoesNotContain(":loaded", panel.Classes);
+
+        panel.Content = new Border { DataContext = screen };
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(":loaded", panel.Classes);
+        content.DataContext = new SlowScreen();
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains(":loaded", panel.Classes);
         window.Close();
     }
 

@@ -166,31 +166,75 @@ public class ThemeAndTextsTests
         }
     }
 
+    private sealed class DateModel
+    {
+        public DateTime? Date { get; set; }
+    }
+
     [AvaloniaFact]
     public void Date_picker_reads_typed_digits_and_calendar_picks()
     {
-        var picker = new MinimalDatePicker();
+        var model = new DateModel();
+        var picker = new MinimalDatePicker { DataContext = model };
+        picker.Bind(MinimalDatePicker.SelectedDateProperty, new Avalonia.Data.Binding(nameof(DateModel.Date)));
         var window = Show(picker);
         var box = Part<MaskedTextBox>(picker, "PART_MaskedTextBox");
-        box.Focus();
-        foreach (var digit in "05032024")
+        void Type(string digits)
         {
-            var key = PhysicalKey.Digit0 + (digit - '0');
-            window.KeyPressQwerty(key, RawInputModifiers.None);
-            window.KeyTextInput(digit.ToString());
-            window.KeyReleaseQwerty(key, RawInputModifiers.None);
+            box.Focus();
+            window.KeyPress(Key.A, RawInputModifiers.Control);
+            foreach (var digit in digits)
+            {
+                var key = PhysicalKey.Digit0 + (digit - '0');
+                window.KeyPressQwerty(key, RawInputModifiers.None);
+                window.KeyTextInput(digit.ToString());
+                window.KeyReleaseQwerty(key, RawInputModifiers.None);
+            }
         }
-        Assert.Equal(new DateTime(2024, 5, 3), picker.SelectedDate);
+        void Pick(DateTime date)
+        {
+            TestApp.Click(window, Part<ToggleButton>(picker, "PART_Button"));
+            var calendar = (Calendar)Part<Popup>(picker, "PART_Popup").Child!;
+            calendar.SelectedDate = date;
+            calendar.RaiseEvent(new TappedEventArgs(Gestures.TappedEvent, null!));
+            Dispatcher.UIThread.RunJobs();
+        }
 
-        TestApp.Click(window, Part<ToggleButton>(picker, "PART_Button"));
+        Type("05032024");
+        Assert.Equal(new DateTime(2024, 5, 3), picker.SelectedDate);
+        Assert.Equal(new DateTime(2024, 5, 3), model.Date);
+
         var popup = Part<Popup>(picker, "PART_Popup");
-        Assert.True(popup.IsOpen);
-        var calendar = (Calendar)popup.Child!;
-        calendar.SelectedDate = new DateTime(2024, 5, 20);
-        calendar.RaiseEvent(new TappedEventArgs(Gestures.TappedEvent, null!));
-        Dispatcher.UIThread.RunJobs();
+        Pick(new DateTime(2024, 5, 20));
         Assert.Equal("05/20/2024", box.Text);
+        Assert.Equal(new DateTime(2024, 5, 20), model.Date);
         Assert.False(popup.IsOpen);
+
+        // A typed date, then the calendar's earlier pick again.
+        Type("06012024");
+        Assert.Equal(new DateTime(2024, 6, 1), model.Date);
+        Pick(new DateTime(2024, 5, 20));
+        Assert.Equal(new DateTime(2024, 5, 20), picker.SelectedDate);
+        Assert.False(popup.IsOpen);
+
+        // A culture that writes two-digit years gets two year slots.
+        var twoDigitYears = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        twoDigitYears.DateTimeFormat.ShortDatePattern = "dd/MM/yy";
+        var previous = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = twoDigitYears;
+        try
+        {
+            picker = new MinimalDatePicker();
+            window.Content = picker;
+            Dispatcher.UIThread.RunJobs();
+            box = Part<MaskedTextBox>(picker, "PART_MaskedTextBox");
+            Type("050324");
+            Assert.Equal(new DateTime(2024, 3, 5), picker.SelectedDate);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = previous;
+        }
     }
 
     [AvaloniaFact]
@@ -213,6 +257,16 @@ public class ThemeAndTextsTests
 
         TestApp.Click(window, gallery.GetVisualDescendants().OfType<Image>().First());
         Assert.Same(pictures[3], clicked);
+
+        // Taken off the screen while it still pages, the gallery is not kept alive by its timer.
+        Assert.False(BehaviorTests.Collected(() =>
+        {
+            var removed = new PicturesGallery { Width = 500, Pictures = new ObservableCollection<Bitmap>(pictures) };
+            window.Content = removed;
+            Dispatcher.UIThread.RunJobs();
+            window.Content = null;
+            return removed;
+        }).IsAlive);
     }
 
     [AvaloniaFact]
@@ -227,6 +281,11 @@ public class ThemeAndTextsTests
         };
         var window = Show(tabs);
         Assert.Contains(":scrollable", tabs.Classes);
+
+        // As in any tab control, Tab leaves the strip instead of walking through its tabs.
+        tabs.GetVisualDescendants().OfType<TabItem>().First().Focus();
+        window.KeyPress(Key.Tab, RawInputModifiers.None);
+        Assert.IsNotType<TabItem>(window.FocusManager!.GetFocusedElement());
         Assert.Contains("Content 1", Texts(tabs));
 
         TestApp.Click(window, Part<Button>(tabs, "PART_ScrollRightButton"));
