@@ -166,7 +166,6 @@ public class BehaviorTests
         }, "-5");
         window.KeyPress(Key.Left, RawInputModifiers.None);
         Assert.Equal(1, box.CaretIndex);
-
     }
 
     [AvaloniaTheory]
@@ -321,25 +320,11 @@ public class BehaviorTests
         Assert.False(name.IsVisible);
 
         // A grid dropped with its options still set is not kept alive.
-        Assert.False(Collected(() =>
+        Assert.False(TestApp.Collected(() =>
         {
             var dropped = new DataGrid();
             ColumnVisibility.SetOptions(dropped, new ColumnVisibilitySet([new ColumnOption("name", "Name")]));
             return dropped;
         }).IsAlive);
-    }
-
-    /// <summary>Makes an object, lets it go and collects garbage; the reference says whether it survived.</summary>
-    internal static WeakReference Collected(Func<object> make)
-    {
-        var reference = new Func<WeakReference>(() => new WeakReference(make()))();
-        for (var i = 0; i < 3; i++)
-        {
-            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
-            Dispatcher.UIThread.RunJobs();
-            GC.Collect();
-            GC.WaitForPendingFinalizers();
-        }
-        return reference;
     }
 }

@@ -54,4 +54,18 @@ public class TestApp : Application
         window.MouseUp(center, MouseButton.Left);
         Dispatcher.UIThread.RunJobs();
     }
+
+    /// <summary>Makes an object, lets it go and collects garbage; the reference says whether it survived.</summary>
+    public static WeakReference Collected(Func<object> make)
+    {
+        var reference = new Func<WeakReference>(() => new WeakReference(make()))();
+        for (var i = 0; i < 3; i++)
+        {
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+        }
+        return reference;
+    }
 }

@@ -194,7 +194,9 @@ public class ThemeAndTextsTests
         void Pick(DateTime date)
         {
             TestApp.Click(window, Part<ToggleButton>(picker, "PART_Button"));
-            var calendar = (Calendar)Part<Popup>(picker, "PART_Popup").Child!;
+            var opened = Part<Popup>(picker, "PART_Popup");
+            Assert.True(opened.IsOpen);
+            var calendar = (Calendar)opened.Child!;
             calendar.SelectedDate = date;
             calendar.RaiseEvent(new TappedEventArgs(Gestures.TappedEvent, null!));
             Dispatcher.UIThread.RunJobs();
@@ -259,7 +261,7 @@ public class ThemeAndTextsTests
         Assert.Same(pictures[3], clicked);
 
         // Taken off the screen while it still pages, the gallery is not kept alive by its timer.
-        Assert.False(BehaviorTests.Collected(() =>
+        Assert.False(TestApp.Collected(() =>
         {
             var removed = new PicturesGallery { Width = 500, Pictures = new ObservableCollection<Bitmap>(pictures) };
             window.Content = removed;
