@@ -34,10 +34,10 @@ public class FocusOnConditionBehavior : Behavior<Control>
         this.GetObservable<bool>(IsFocusedProperty).Subscribe(OnIsFocusedChanged);
     }
 
-    private void OnIsFocusedChanged(bool isVisible)
+    private void OnIsFocusedChanged(bool isFocused)
     {
         // A false value does nothing, so the control keeps focus until something else moves it.
-        if (!isVisible) return;   
+        if (!isFocused) return;   
         if (AssociatedObject is null) return;
         var topLevel = TopLevel.GetTopLevel(AssociatedObject);
         var popups = topLevel?

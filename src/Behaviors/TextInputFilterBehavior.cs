@@ -186,10 +186,10 @@ namespace CytaVex.Apps.MVVM.Behaviors
             if (e.Source is not TextBox tb) return;
 
             var oldText = GetTextValue(sender);
-            var inputChar = e.Text ?? "";
+            var inputText = e.Text ?? "";
 
             // Block quand contenu = "0" et on recommence à taper
-            if (oldText == "0" && string.IsNullOrEmpty(inputChar))
+            if (oldText == "0" && string.IsNullOrEmpty(inputText))
             {
                 e.Handled = true;
                 return;
@@ -218,9 +218,9 @@ namespace CytaVex.Apps.MVVM.Behaviors
             // than "05"; typing 0 keeps "0".
             if (oldText == "0")
             {
-                if (inputChar.Any(char.IsDigit))
+                if (inputText.Any(char.IsDigit))
                 {
-                    tb.Text = inputChar.TrimStart('0');
+                    tb.Text = inputText.TrimStart('0');
 
                     if (string.IsNullOrEmpty(tb.Text))
                     {

@@ -379,14 +379,12 @@ public partial class MinimalDatePicker : ContentControl
         // text box unchanged.
         if (e.KeyModifiers is not (KeyModifiers.None or KeyModifiers.Shift)) return;
 
-        // The variable named deleting is true when this key press will type a digit, not when it
-        // deletes. Every branch below reads it in that sense.
-        var deleting = WillTypeADigit(e);
+        var typesDigit = WillTypeADigit(e);
 
         // A freed slot from an earlier key press is dropped on every key that reaches this point,
         // so it can only be used by the text input of the same key.
         _freedSlot = null;
-        if (!deleting && e.Key is not (Key.Back or Key.Delete))
+        if (!typesDigit && e.Key is not (Key.Back or Key.Delete))
         {
             return;
         }
@@ -412,8 +410,8 @@ public partial class MinimalDatePicker : ContentControl
             // With a digit, the caret moves to the first editable slot in the cleared range and
             // the key is not handled, so the text box places the digit there. With Backspace or
             // Delete, the key is handled here and the caret stays at the selection start.
-            Commit(box, value, deleting ? NextSlot(mask, selectionStart) : selectionStart);
-            e.Handled = !deleting;
+            Commit(box, value, typesDigit ? NextSlot(mask, selectionStart) : selectionStart);
+            e.Handled = !typesDigit;
 
             return;
         }
@@ -422,7 +420,7 @@ public partial class MinimalDatePicker : ContentControl
         // is past the last slot, it wraps to the first slot. The key is left unhandled, so the
         // text input that follows still arrives and MaskedTextBox_TextInput fills the recorded
         // slot.
-        if (deleting is true)
+        if (typesDigit)
         {
             var target = NextSlot(mask, selectionStart);
 

@@ -86,13 +86,13 @@ namespace CytaVex.Apps.MVVM.Controls
             SetupAutoShiftTimer();
         }
 
-        private void OnPicturesCollectionChanged(object? sender, NotifyCollectionChangedEventArgs s)
+        private void OnPicturesCollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
         {
             // On an Add, the first new picture becomes the start of the window; any
             // other change, or an unknown index (-1), returns to the start.
-            if (s != null && s.Action == NotifyCollectionChangedAction.Add && s.NewStartingIndex >= 0)
+            if (e != null && e.Action == NotifyCollectionChangedAction.Add && e.NewStartingIndex >= 0)
             {
-                _startIndex = s.NewStartingIndex;
+                _startIndex = e.NewStartingIndex;
             }
             else
             {

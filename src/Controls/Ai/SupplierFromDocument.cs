@@ -308,8 +308,8 @@ namespace CytaVex.Apps.MVVM.Controls.Ai
             Warning = _letterheadFindings;
             // State is updated before the host is told, so the panel already shows the new
             // supplier when the handler selects it.
-            if (Created is { } created_)
-                await created_(created);
+            if (Created is { } handler)
+                await handler(created);
         }
 
         private static string Finding(PurchaseDocumentExtraction document, string key)

@@ -73,7 +73,7 @@ public class ConfirmationViewModel : ReactiveValidationObject
 
         this.ValidationRule(
             vm => vm.Password,
-            this.WhenAnyValue(x => x.IsUnknownErrorOnPassword, isIncorrect => isIncorrect != true),
+            this.WhenAnyValue(x => x.IsUnknownErrorOnPassword, isUnknownError => isUnknownError != true),
             "Unknown error has occured while trying to authorize. Please try again.");
 
         // Any edit of the password clears both failure flags, so the earlier "incorrect" or

@@ -70,15 +70,15 @@ public class LanguageLocalizer : ReactiveObject
         if (!AssetLoader.Exists(assetUri))
             assetUri = assetEnglish;
         
-        using StreamReader streamReader1 = new StreamReader(AssetLoader.Open(assetUri), Encoding.UTF8);
+        using StreamReader languageReader = new StreamReader(AssetLoader.Open(assetUri), Encoding.UTF8);
         _languageValues =
-            JsonConvert.DeserializeObject<Dictionary<string, string>>(streamReader1.ReadToEnd());
+            JsonConvert.DeserializeObject<Dictionary<string, string>>(languageReader.ReadToEnd());
 
         // English is read once and kept for the rest of the process as the fallback.
         if (_englishLanguageValues == null)
         {
-            using StreamReader streamReader2 = new StreamReader(AssetLoader.Open(assetEnglish), Encoding.UTF8);
-            _englishLanguageValues = JsonConvert.DeserializeObject<Dictionary<string, string>>(streamReader2.ReadToEnd());
+            using StreamReader englishReader = new StreamReader(AssetLoader.Open(assetEnglish), Encoding.UTF8);
+            _englishLanguageValues = JsonConvert.DeserializeObject<Dictionary<string, string>>(englishReader.ReadToEnd());
         }
         
         Language = language;
@@ -99,14 +99,11 @@ public class LanguageLocalizer : ReactiveObject
     }
     public string PageOfPages(int page, int totalPages)
     {
-        string str = Instance["Of"];
-        return $"{page} {str} {totalPages}";
+        return $"{page} {Instance["Of"]} {totalPages}";
     }
 
     public string ShowingResultOfResults(int result, int totalResults)
     {
-        string str1 = Instance["ShowingResults"];
-        string str2 = Instance["Of"];
-        return $"{str1} {result} {str2} {totalResults}";
+        return $"{Instance["ShowingResults"]} {result} {Instance["Of"]} {totalResults}";
     }
 }
