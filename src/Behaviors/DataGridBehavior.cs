@@ -131,7 +131,7 @@ namespace CytaVex.Apps.MVVM.Behaviors
 
             var visualsAtPointer = control.GetVisualsAt(position);
 
-            var result = visualsAtPointer
+            return visualsAtPointer
                 .Select(visual =>
                 {
                     Visual? current = visual;
@@ -152,8 +152,6 @@ namespace CytaVex.Apps.MVVM.Behaviors
                     return false;
                 })
                 .Any(hasClass => hasClass);
-
-            return result;
         }
 
         public ICommand? RowCommand

@@ -110,7 +110,7 @@ public class NumericRangeFilterBehavior : Behavior<TemplatedControl>
             // outside the range is blocked.
             if (double.TryParse(text.Insert(insertPos, (e.Text ?? string.Empty)), out var num))
             {
-                e.Handled = !GetNumberRange(sender as TemplatedControl).Contains(num);                
+                e.Handled = !GetNumberRange(control).Contains(num);                
             }            
         }
         catch (Exception ex)

@@ -268,7 +268,7 @@ public partial class EntityPicker : UserControl
 
         if (!string.IsNullOrEmpty(typed))
         {
-            var current = Box.ItemsSource as IEnumerable;
+            var current = Box.ItemsSource;
 
             // Texte exactement égal à une entité proposée (choix accepté
             // ou saisie directe) : on ne retouche pas la liste.
@@ -332,15 +332,14 @@ public partial class EntityPicker : UserControl
                 .ToList();
         }
 
-        var suggestions = items;
         // The current selection is put at the head even when the filter left it out, so the list
         // can hold MaxSuggestions + 1 rows, for example five matches plus the chosen lease.
         // Contains relies on the item's Equals.
-        if (SelectedItem != null && !suggestions.Contains(SelectedItem))
+        if (SelectedItem != null && !items.Contains(SelectedItem))
         {
-            suggestions.Insert(0, SelectedItem);
+            items.Insert(0, SelectedItem);
         }
-        Box.ItemsSource = suggestions;
+        Box.ItemsSource = items;
     }
 
     private void OnClear(object? sender, RoutedEventArgs e)
